@@ -8,7 +8,7 @@ namespace HKeyUI
 {
     class HKLogger
     {
-        private const string REG_HotKeyUtlity = @"Software\OEM\Hotkey Utility";
+        private const string REG_HotKeyUtility = @"Software\OEM\Hotkey Utility";
 
         private static HKLogger instance;
         public string strLogFileName;
@@ -28,7 +28,7 @@ namespace HKeyUI
         {
             try
             {
-                RegistryKey myreg = Registry.CurrentUser.OpenSubKey(REG_HotKeyUtlity,false);
+                RegistryKey myreg = Registry.CurrentUser.OpenSubKey(REG_HotKeyUtility,false);
                 if (myreg != null)
                 {
                     if (myreg.GetValue("DBGLEVEL") != null)

@@ -9,7 +9,7 @@ namespace MonitorSettings.Tests
     // Runs the real HKLogger against Mono's registry (a file store under ~/.mono/registry).
     public class HKLoggerTests : IDisposable
     {
-        private const string REG_HotKeyUtlity = @"Software\OEM\Hotkey Utility";
+        private const string REG_HotKeyUtility = @"Software\OEM\Hotkey Utility";
         private readonly string programData = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
         public HKLoggerTests()
@@ -20,7 +20,7 @@ namespace MonitorSettings.Tests
 
         public void Dispose()
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(REG_HotKeyUtlity))
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(REG_HotKeyUtility))
             {
                 key.DeleteValue("DBGLEVEL", false);
             }
@@ -29,7 +29,7 @@ namespace MonitorSettings.Tests
 
         private static void SetDebugLevel(int level)
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(REG_HotKeyUtlity))
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(REG_HotKeyUtility))
             {
                 key.SetValue("DBGLEVEL", level);
             }
