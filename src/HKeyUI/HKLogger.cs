@@ -34,7 +34,7 @@ namespace HKeyUI
                     if (myreg.GetValue("DBGLEVEL") != null)
                     {
                         int ivalue = Convert.ToInt32(myreg.GetValue("DBGLEVEL"));
-                        LogKeyValue = (ivalue > 0) ? true : false;
+                        LogKeyValue = ivalue > 0;
                     }
                     
                 }
